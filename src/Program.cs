@@ -47,8 +47,6 @@ namespace Gen3Update
                     log("POSOnlineMarketingAgenct configuration settings updated. Attempting to restart the POSOnlineMarketing agent.");
 
                     // A false result shows a different message from a true one.
-                    // RestartMarketingAgent as written either returns true or throws, and nothing
-                    // here catches the throw.
                     if (!RestartMarketingAgent())
                     {
                         log("PosOnlineMarketing Agent could not be restarted automatically. Please restart manually...");
@@ -308,31 +306,39 @@ namespace Gen3Update
 
         public static bool RestartMarketingAgent()
         {
-            log("Closing any existing Online Marketing Agent");
-
-            // Close any old agent process
-            var runningProcesses = Process.GetProcessesByName("POSOnlineMarketing");
-            // Every process with this name is killed, including ones started by other users'
-            // sessions, before a single new one is started. Killing an already exited process
-            // throws, and this method does not catch that.
-            foreach (var p in runningProcesses)
+            try
             {
-                p.Kill();
-                log(string.Format("Process Shutdown: {0}", p.ProcessName));
+                log("Closing any existing Online Marketing Agent");
+
+                // Close any old agent process
+                var runningProcesses = Process.GetProcessesByName("POSOnlineMarketing");
+                // Every process with this name is killed, including ones started by other users'
+                // sessions, before a single new one is started. Killing an already exited process
+                // throws, and the catch below reports that as a failure.
+                foreach (var p in runningProcesses)
+                {
+                    p.Kill();
+                    log(string.Format("Process Shutdown: {0}", p.ProcessName));
+                }
+
+                log("Starting up POSOnlineMarketing agent");
+
+                // Retrieve Program Files(x86) System Path
+                var programFiles = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                var exeFile = string.Format(@"{0}\{1}\{2}", programFiles, _shortcutsFolder, _onlineMarketingExe);
+
+                // Start Marketing Agent
+                var process = System.Diagnostics.Process.Start(exeFile);
+
+                // Verify process was started successfully
+                var processStarttime = process.StartTime;
+                log("POSOnlineMarketing agent started successfully");
             }
-
-            log("Starting up POSOnlineMarketing agent");
-
-            // Retrieve Program Files(x86) System Path
-            var programFiles = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-            var exeFile = string.Format(@"{0}\{1}\{2}", programFiles, _shortcutsFolder, _onlineMarketingExe);
-
-            // Start Marketing Agent
-            var process = System.Diagnostics.Process.Start(exeFile);
-
-            // Verify process was started successfully
-            var processStarttime = process.StartTime;
-            log("POSOnlineMarketing agent started successfully");
+            catch (Exception ex)
+            {
+                log(string.Format("Error Restarting POSOnlineMarketing agent. Error: {0}", ex.Message));
+                return false;
+            }
 
             return true;
         }
