@@ -47,7 +47,8 @@ namespace Gen3Update.Tests
 
         private static XElement SettingIn(string file, string name)
         {
-            return XDocument.Load(file).Descendants("setting").SingleOrDefault(s => (string)s.Attribute("name") == name);
+            return XDocument.Load(file).Root.Element("applicationSettings").Element("Shortcuts.Enterprise.OnlineMarketing.Properties.Settings")
+                .Elements("setting").SingleOrDefault(s => (string)s.Attribute("name") == name);
         }
 
         private string NewLog()
