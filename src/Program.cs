@@ -115,7 +115,7 @@ namespace Gen3Update
                     log("Shortcuts.Enterprise.OnlineMarketing.Properties.Settings created");
                 }
                 //then reference it
-                ClientSettingsSection clientSection = (ClientSettingsSection)exeConfig.SectionGroups["applicationSettings"].Sections[_scOnlinePropertiesSettingsName];
+                ClientSettingsSection clientSection = (ClientSettingsSection)exeConfig.SectionGroups[_applicationSettingsGroup].Sections[_scOnlinePropertiesSettingsName];
 
                 log("Adding/Updating config with new settings");
                 // Adding new Urls
@@ -232,7 +232,7 @@ namespace Gen3Update
                 Configuration exeConfig = ConfigurationManager.OpenMappedExeConfiguration(configFileMap, ConfigurationUserLevel.None);
 
                 //then reference it
-                ClientSettingsSection clientSection = (ClientSettingsSection)exeConfig.SectionGroups["applicationSettings"].Sections[_scOnlinePropertiesSettingsName];
+                ClientSettingsSection clientSection = (ClientSettingsSection)exeConfig.SectionGroups[_applicationSettingsGroup].Sections[_scOnlinePropertiesSettingsName];
 
                 // Adding new Urls
                 if (!string.IsNullOrEmpty(_newUserUrlValue))
